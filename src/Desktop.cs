@@ -42,7 +42,7 @@ public static class Program
                 return DesktopIntegration.UninstallFromCommandLine();
             if (args.Contains("--install", StringComparer.OrdinalIgnoreCase))
             {
-                var err = DesktopIntegration.Install(out _, silent: false);
+                var err = DesktopIntegration.Install(out _, launchInstalled: false);
                 if (err != null) Console.Error.WriteLine(err);
                 return err == null ? 0 : 1;
             }

@@ -338,6 +338,10 @@ public static partial class DesktopIntegration
         void SetPath([MarshalAs(UnmanagedType.LPWStr)] string pszFile);
     }
 
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    class ShellLink { }
+
     static void CreateShortcut(string lnk, string target, string workDir, string description)
     {
         // The Start menu Programs folder may not exist yet for a new user.

@@ -16,7 +16,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Linq;
 using Microsoft.Win32;
-using PhotinoNET;
 
 namespace VelvaRex;
 
