@@ -35,6 +35,7 @@ public sealed class StandInServer : IDisposable
 
 public sealed class ServerTests : TempEnv, IClassFixture<StandInServer>
 {
+    static readonly string OtherPin = new('A', 64);
     readonly StandInServer _server;
     readonly GatewayClient _g = new();
 
@@ -74,7 +75,7 @@ public sealed class ServerTests : TempEnv, IClassFixture<StandInServer>
 
         Assert.Equal(HttpStatusCode.BadRequest, (await _g.Api("probe", new { address = "" })).Status);
 
-        await Connect("127.0.0.1", "11:22");
+        await Connect("127.0.0.1", OtherPin);
         var (_, changed) = await _g.Api("probe", new { address = "127.0.0.1" });
         Assert.True(changed.GetProperty("changed").GetBoolean());
     }
@@ -130,9 +131,9 @@ public sealed class ServerTests : TempEnv, IClassFixture<StandInServer>
         Assert.True(rejected.GetProperty("storedInvalid").GetBoolean());
         Assert.Null(AppConfig.Load().Servers[0].SavedPassword);
 
-        await Connect("127.0.0.1", "00");
+        await Connect("127.0.0.1", OtherPin);
         Assert.Equal("cert", Str((await _g.Api("login", new { user = "admin", password = "industry" })).Body, "error"));
-        await Connect("127.0.0.1:8446", "00");
+        await Connect("127.0.0.1:8446", OtherPin);
         Assert.Equal("offline", Str((await _g.Api("login", new { user = "admin", password = "industry" })).Body, "error"));
     }
 
@@ -148,7 +149,7 @@ public sealed class ServerTests : TempEnv, IClassFixture<StandInServer>
         Assert.Equal("admin", Str(JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement, "user"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await _g.Http.GetAsync("/api/status")).StatusCode);
 
-        await Connect("127.0.0.1", "00");
+        await Connect("127.0.0.1", OtherPin);
         resp = await _g.Http.GetAsync("/");
         Assert.Equal(HttpStatusCode.Redirect, resp.StatusCode);
         Assert.Equal("cert", Str((await _g.Api("state")).Body, "lastError"));
