@@ -246,6 +246,7 @@ $('disconnect').onclick = async () => { await api('disconnect', {}); show(''); a
 $('language').onchange = async () => {
   lang = $('language').value;
   await api('settings', { language: lang });
+  show('');
   translate();
 };
 
