@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Security.Authentication;
 using Microsoft.AspNetCore.Http;
 
@@ -15,12 +14,14 @@ public sealed partial class LocalGateway
         ServerEntry? cur;
         lock (_sync) { client = _client; cur = _current; }
         var req = ctx.Request;
-        if (client == null || cur == null)
+        // Stránka se vrátí do rozhraní aplikace, ostatní požadavky dostanou chybu.
+        Task Fail(string message)
         {
-            if (WantsHtml(req)) ctx.Response.Redirect("/_app/");
-            else await Json(ctx, 502, new { success = false, message = "noServer" });
-            return;
+            if (!WantsHtml(req)) return Json(ctx, 502, new { success = false, message });
+            ctx.Response.Redirect("/_app/");
+            return Task.CompletedTask;
         }
+        if (client == null || cur == null) { await Fail("noServer"); return; }
 
         using var msg = new HttpRequestMessage(new HttpMethod(req.Method), cur.Url + req.Path + req.QueryString);
         if (req.ContentLength > 0 || req.Headers.ContainsKey("Transfer-Encoding"))
@@ -43,8 +44,7 @@ public sealed partial class LocalGateway
                         ex.HttpRequestError == HttpRequestError.SecureConnectionError ? "cert" : "offline";
             lock (_sync) _lastError = error;
             Log.Write($"Server {cur.Url} nedostupný ({error}): {Inner(ex).Message}");
-            if (WantsHtml(req)) ctx.Response.Redirect("/_app/");
-            else await Json(ctx, 502, new { success = false, message = error });
+            await Fail(error);
             return;
         }
 
