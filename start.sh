@@ -8,8 +8,15 @@ dotnet build "$here/src" -nologo -v q
 out="$here/src/bin/Debug/net10.0"
 dotnet=$(dirname "$(readlink -f "$(command -v dotnet)")")
 export DOTNET_ROOT="$dotnet"
+# Installs a missing command's Debian package.
+need() {
+  command -v "$1" >/dev/null && return
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "$2"
+}
 
 if [ -z "${DISPLAY:-}" ]; then
+  need Xvfb xvfb
   Xvfb :77 -screen 0 1920x1080x24 >/dev/null 2>&1 &
   xvfb=$!
   trap 'kill $xvfb' EXIT
@@ -26,6 +33,7 @@ fi
 root="$here/.root"
 if [ ! -x "$root/usr/bin/env" ]; then
   rm -rf "$root"
+  need mmdebstrap mmdebstrap
   mmdebstrap --variant=apt --include=libwebkit2gtk-4.1-0,libgtk-3-0,libnotify4,libicu76,libssl3t64,ca-certificates,fonts-dejavu-core trixie "$root"
 fi
 # Own mount namespace: the bind mounts vanish with the program.
@@ -35,5 +43,5 @@ unshare -m bash -c '
     mkdir -p "$root$d"
     mount --rbind "$d" "$root$d"
   done
-  exec chroot "$root" "$out/VelvaRex" "$@"
+  exec chroot "$root" env -C "$out" "$out/VelvaRex" "$@"
 ' start "$root" "$dotnet" "$out" "$@"
