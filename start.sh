@@ -19,7 +19,7 @@ if [ -z "${DISPLAY:-}" ]; then
   need Xvfb xvfb
   Xvfb :77 -screen 0 1920x1080x24 >/dev/null 2>&1 &
   xvfb=$!
-  trap 'kill $xvfb' EXIT
+  trap 'kill $xvfb 2>/dev/null || true' EXIT
   export DISPLAY=:77
   sleep 1
 fi
