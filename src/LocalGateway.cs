@@ -570,11 +570,16 @@ public sealed partial class LocalGateway : IDisposable
                 catch (HttpRequestException ex)
                 {
                     // TLS failures, including a fingerprint mismatch, are reported as "cert" and
-                    // other transport failures as "offline". Timeouts raise
-                    // OperationCanceledException and end silently in Handle.
+                    // other transport failures as "offline".
                     var cert = Inner(ex) is AuthenticationException ||
                                ex.HttpRequestError == HttpRequestError.SecureConnectionError;
                     await Json(ctx, 200, new { status = 0, error = cert ? "cert" : "offline" });
+                    return;
+                }
+                catch (OperationCanceledException) when (!ctx.RequestAborted.IsCancellationRequested)
+                {
+                    // Server neodpověděl do 20 s – hlásí se jako nedostupný.
+                    await Json(ctx, 200, new { status = 0, error = "offline" });
                     return;
                 }
 

@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using VelvaRex;
 
@@ -135,6 +138,23 @@ public sealed class ServerTests : TempEnv, IClassFixture<StandInServer>
         Assert.Equal("cert", Str((await _g.Api("login", new { user = "admin", password = "industry" })).Body, "error"));
         await Connect("127.0.0.1:8446", OtherPin);
         Assert.Equal("offline", Str((await _g.Api("login", new { user = "admin", password = "industry" })).Body, "error"));
+
+        // A server that takes the connection but never answers is "offline" after 20 s.
+        using var key = ECDsa.Create();
+        using var cert = new CertificateRequest("CN=silent", key, HashAlgorithmName.SHA256)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        TcpClient? held = null;
+        _ = Task.Run(async () =>
+        {
+            held = await silent.AcceptTcpClientAsync();
+            await new SslStream(held.GetStream()).AuthenticateAsServerAsync(cert);
+        });
+        await Connect($"127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}", LocalGateway.Sha256(cert));
+        Assert.Equal("offline", Str((await _g.Api("login", new { user = "admin", password = "industry" })).Body, "error"));
+        held?.Dispose();
+        silent.Stop();
     }
 
     [Fact]
