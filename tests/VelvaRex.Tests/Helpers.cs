@@ -2,7 +2,6 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using VelvaRex;
 
 // AppConfig.Dir and DesktopIntegration read environment variables set per test.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

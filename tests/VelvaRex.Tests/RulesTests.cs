@@ -1,5 +1,3 @@
-using VelvaRex;
-
 namespace VelvaRex.Tests;
 
 public sealed class RulesTests : TempEnv
