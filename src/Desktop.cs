@@ -21,7 +21,7 @@ public static class Program
     {
         get
         {
-            var v = typeof(Program).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            var v = typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion ?? "1.1.2";
             // This drops build metadata after '+', so "1.2.0+abc" becomes "1.2.0". A '+' at index
             // 0 is left as is.

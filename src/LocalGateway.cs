@@ -6,6 +6,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 
 namespace VelvaRex;
 
@@ -85,8 +87,8 @@ public sealed partial class LocalGateway : IDisposable
         _app.StartAsync().GetAwaiter().GetResult();
 
         // With port 0 Kestrel picks the port, so the real one is read back from the bound address.
-        var url = (_app.Services.GetService(typeof(Microsoft.AspNetCore.Hosting.Server.IServer)) as Microsoft.AspNetCore.Hosting.Server.IServer)!
-            .Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First();
+        var url = _app.Services.GetService<IServer>()!
+            .Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Port = new Uri(url).Port;
         Log.Write($"Propust běží na {BaseUrl}");
     }
@@ -316,7 +318,7 @@ public sealed partial class LocalGateway : IDisposable
                 app = true,
                 version = Program.Version,
                 platform = Program.PlatformName,
-                server = cur == null ? (string?)null : new Uri(cur.Url).Authority,
+                server = cur == null ? null : new Uri(cur.Url).Authority,
                 serverName = cur?.Name,
             });
         }
