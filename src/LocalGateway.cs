@@ -504,14 +504,14 @@ public sealed partial class LocalGateway : IDisposable
                     scanCts.CancelAfter(TimeSpan.FromSeconds(20));
                     var sw = System.Diagnostics.Stopwatch.StartNew();
                     var scanPort = IsVisu(S("mode")) ? VisuPort : ServerPort;
-                    var (found, checkedN, adapters) = await ServerScanner.ScanAsync(scanPort, scanCts.Token);
-                    Log.Write($"Hledání serverů: {string.Join(", ", adapters)} – {checkedN} adres, port {scanPort}, nalezeno {found.Count} ({sw.ElapsedMilliseconds} ms)");
+                    var (found, probed, networks) = await ServerScanner.ScanAsync(scanPort, scanCts.Token);
+                    Log.Write($"Hledání serverů: {string.Join(", ", networks)} – {probed} adres, port {scanPort}, nalezeno {found.Count} ({sw.ElapsedMilliseconds} ms)");
 
                     await Json(ctx, 200, new
                     {
                         success = true,
-                        scanned = checkedN,
-                        networks = adapters,
+                        scanned = probed,
+                        networks,
                         port = scanPort,
                         servers = found.Select(f => new
                         {
@@ -553,7 +553,7 @@ public sealed partial class LocalGateway : IDisposable
                 };
                 if (S("language") is { Length: > 0 } lg) msg.Headers.TryAddWithoutValidation("Accept-Language", lg);
 
-                string body2;
+                string reply;
                 int status;
                 try
                 {
@@ -561,7 +561,7 @@ public sealed partial class LocalGateway : IDisposable
                     cts.CancelAfter(TimeSpan.FromSeconds(20));
                     using var resp = await client.SendAsync(msg, cts.Token);
                     status = (int)resp.StatusCode;
-                    body2 = await resp.Content.ReadAsStringAsync(cts.Token);
+                    reply = await resp.Content.ReadAsStringAsync(cts.Token);
                 }
                 catch (HttpRequestException ex)
                 {
@@ -583,13 +583,13 @@ public sealed partial class LocalGateway : IDisposable
                 bool gotKey = false, needsNewPassword = false;
                 try
                 {
-                    using var doc = JsonDocument.Parse(body2);
+                    using var doc = JsonDocument.Parse(reply);
                     parsed = doc.RootElement.Clone();
                     // A login counts as successful only with status 200 and a string "apiKey".
                     gotKey = status == 200 && doc.RootElement.TryGetProperty("apiKey", out var ak) && ak.ValueKind == JsonValueKind.String;
                     needsNewPassword = doc.RootElement.TryGetProperty("mustChangePassword", out var mc) && mc.ValueKind == JsonValueKind.True;
                 }
-                catch { parsed = body2; }
+                catch { parsed = reply; }
 
                 bool savedLoginLost = false;
                 if (cached != null)
