@@ -1,5 +1,3 @@
-using System.Security.Authentication;
-
 namespace VelvaRex;
 
 public sealed partial class LocalGateway
@@ -39,8 +37,7 @@ public sealed partial class LocalGateway
         }
         catch (HttpRequestException ex)
         {
-            var error = Inner(ex) is AuthenticationException ||
-                        ex.HttpRequestError == HttpRequestError.SecureConnectionError ? "cert" : "offline";
+            var error = FailureKind(ex);
             lock (_sync) _lastError = error;
             Log.Write($"Server {cur.Url} nedostupný ({error}): {Inner(ex).Message}");
             await Fail(error);

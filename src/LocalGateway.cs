@@ -226,6 +226,10 @@ public sealed partial class LocalGateway : IDisposable
 
     static Exception Inner(Exception e) { while (e.InnerException != null) e = e.InnerException; return e; }
 
+    // Selhání TLS (i neshoda otisku) je "cert", ostatní selhání spojení "offline".
+    static string FailureKind(HttpRequestException ex) =>
+        Inner(ex) is AuthenticationException || ex.HttpRequestError == HttpRequestError.SecureConnectionError ? "cert" : "offline";
+
     public static bool IsVisu(string? mode) => string.Equals(mode, "visu", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Služba je na portu 8443 (implicitní), konzole na 8446.</summary>
@@ -565,11 +569,7 @@ public sealed partial class LocalGateway : IDisposable
                 }
                 catch (HttpRequestException ex)
                 {
-                    // TLS failures, including a fingerprint mismatch, are reported as "cert" and
-                    // other transport failures as "offline".
-                    var cert = Inner(ex) is AuthenticationException ||
-                               ex.HttpRequestError == HttpRequestError.SecureConnectionError;
-                    await Json(ctx, 200, new { status = 0, error = cert ? "cert" : "offline" });
+                    await Json(ctx, 200, new { status = 0, error = FailureKind(ex) });
                     return;
                 }
                 catch (OperationCanceledException) when (!ctx.RequestAborted.IsCancellationRequested)
